@@ -121,9 +121,9 @@ namespace Urbanpiper
             {
                 LogFile.Log("FetchParamValues");
                 requestParam = new RequestParams();
-                requestParam.serviceUserId = urbanpiperIntegrationClass.pd.getValueFromTbl("select TOP 1 addon_service_user_id from addon_saas_config where addon_prod_code = 533", urbanpiperIntegrationClass.pd.baseDbName);
-                requestParam.passCode = urbanpiperIntegrationClass.pd.getValueFromTbl("select TOP 1 addon_passcode from addon_saas_config where addon_prod_code = 533", urbanpiperIntegrationClass.pd.baseDbName);
-                requestParam.rootOrderNo = urbanpiperIntegrationClass.pd.getValueFromTbl("select MSM_RAD_LIC_NO from med_shop_mast where msm_default = 1", urbanpiperIntegrationClass.pd.baseDbName).ToString().Replace("-", "");
+                requestParam.serviceUserId = urbanpiperIntegrationClass.pd.fetchData("select TOP 1 addon_service_user_id from addon_saas_config where addon_prod_code = 533", "base");
+                requestParam.passCode = urbanpiperIntegrationClass.pd.fetchData("select TOP 1 addon_passcode from addon_saas_config where addon_prod_code = 533", "base");
+                requestParam.rootOrderNo = urbanpiperIntegrationClass.pd.fetchData("select MSM_RAD_LIC_NO from med_shop_mast where msm_default = 1", "base").ToString().Replace("-", "");
                 requestParam.transMode = "mobile";
                 requestParam.transType = "amount";
             }
