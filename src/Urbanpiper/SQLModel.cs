@@ -1,5 +1,8 @@
 using System;
+using System.Configuration;
 using System.Data.SqlClient;
+using System.IO;
+using System.Reflection;
 
 namespace Urbanpiper
 {
@@ -51,7 +54,8 @@ namespace Urbanpiper
                 {
                     dbName = this.AudDbName;
                 }
-                connectionString = @"Data Source=.\gft;Initial Catalog=" + dbName + ";User id=sa;Password=<password>;";
+                Configuration config = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\App.config"));
+                connectionString = config.AppSettings.Settings["connectionString"].Value + "Initial Catalog=" + dbName + ";";
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 using (SqlCommand cmd = new SqlCommand(query, conn))
                 {
