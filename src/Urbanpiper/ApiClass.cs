@@ -123,7 +123,7 @@ namespace Urbanpiper
                 requestParam = new RequestParams();
                 requestParam.serviceUserId = urbanpiperIntegrationClass.pd.fetchData("select TOP 1 addon_service_user_id from addon_saas_config where addon_prod_code = 533", "base");
                 requestParam.passCode = urbanpiperIntegrationClass.pd.fetchData("select TOP 1 addon_passcode from addon_saas_config where addon_prod_code = 533", "base");
-                requestParam.rootOrderNo = urbanpiperIntegrationClass.pd.fetchData("select MSM_RAD_LIC_NO from med_shop_mast where msm_default = 1", "base").ToString().Replace("-", "");
+                requestParam.rootOrderNo = urbanpiperIntegrationClass.pd.fetchData("select MSM_RAD_LIC_NO from med_shop_mast where msm_default = 1", "base").Replace("-", "");
                 requestParam.transMode = "mobile";
                 requestParam.transType = "amount";
             }
@@ -142,7 +142,7 @@ namespace Urbanpiper
                 LogFile.Log("ParseResponse");
                 if (response != null)
                 {
-                    JObject jObjResult = (JObject)response; ;
+                    JObject jObjResult = (JObject)response;
                     if (response.ToString().Contains("error"))
                     {
                         MessageBox.Show(jObjResult["error"].ToString(), "Urban Piper", MessageBoxButtons.OK, MessageBoxIcon.Information);

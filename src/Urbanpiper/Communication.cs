@@ -23,7 +23,7 @@ namespace Urbanpiper
                     {
                         using (StreamReader reader = new StreamReader(stream))
                         {
-                            obj = JsonConvert.DeserializeObject<Object>(reader.ReadToEnd().ToString());
+                            obj = JsonConvert.DeserializeObject<Object>(reader.ReadToEnd());
 
                         }
                     }
@@ -62,7 +62,7 @@ namespace Urbanpiper
                     {
                         using (StreamReader reader = new StreamReader(stream))
                         {
-                            obj = JsonConvert.DeserializeObject<Object>(reader.ReadToEnd().ToString());
+                            obj = JsonConvert.DeserializeObject<Object>(reader.ReadToEnd());
 
                         }
                     }
