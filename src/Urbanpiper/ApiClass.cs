@@ -203,33 +203,33 @@ namespace Urbanpiper
 
     public class JSONFormat
     {
-        public JObject obj1 { get; set; }
-        public JObject obj2 { get; set; }
+        public JObject customer { get; set; }
+        public JObject request { get; set; }
 
         public JSONFormat(String type, RequestBody requestBody)
         {
             LogFile.Log("JSONFormat");
-            obj1 = new JObject();
-            obj2 = new JObject();
-            obj1["mobile"] = requestBody.mobileNumber;
-            obj1["cardNo"] = requestBody.cardNo;
-            obj1["pin"] = requestBody.pin;
-            obj1["name"] = requestBody.custName;
-            obj2["customer"] = obj1;
+            customer = new JObject();
+            request = new JObject();
+            customer["mobile"] = requestBody.mobileNumber;
+            customer["cardNo"] = requestBody.cardNo;
+            customer["pin"] = requestBody.pin;
+            customer["name"] = requestBody.custName;
+            request["customer"] = customer;
 
             if (type == "full")
             {
-                obj2["billId"] = requestBody.billId;
-                obj2["amount"] = requestBody.amount;
-                obj2["machineName"] = requestBody.machineName;
-                obj2["operatorName"] = requestBody.operatorName;
+                request["billId"] = requestBody.billId;
+                request["amount"] = requestBody.amount;
+                request["machineName"] = requestBody.machineName;
+                request["operatorName"] = requestBody.operatorName;
             }
 
         }
 
         public String JSONString()
         {
-            return obj2.ToString();
+            return request.ToString();
         }
 
 
